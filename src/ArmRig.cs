@@ -285,6 +285,7 @@ public class ArmRig : MonoBehaviour
         if (!initialised) return;
 
         float dt = Time.fixedDeltaTime;
+        hand.Step(dt);
 
         // The leg is tracked against the body, so it follows along when
         // the body is moved by something else. If the body has come adrift
