@@ -73,30 +73,33 @@ public class Scene
         return box;
     }
 
-    /// An arm from the socket on the head to the hand's centre: three leg links and the hand,
+    /// An arm from the socket on the head to the hand's centre: three leg links and a small hand,
     /// each a capsule hinged to the one before, the first to the head.
     private static ArmRig Arm(Scene scene, string name, Vector2 socket, Vector2 handAt)
     {
         const int count = 4;
+        const float handLength = 0.2f;
         GameObject arm = Part(scene.Bungo, name, Vector2.zero, 0f);
         ArmRig rig = arm.AddComponent<ArmRig>();
         Vector2 from = scene.Head.GetRelativePoint(socket);
         Vector2 along = (handAt - from).normalized;
-        float length = Vector2.Distance(from, handAt) / (count - 0.5f);
+        float length = (Vector2.Distance(from, handAt) - handLength / 2f) / (count - 1);
         float turn = Mathf.Atan2(along.y, along.x) * Mathf.Rad2Deg + 90f;
         Rigidbody2D[] links = new Rigidbody2D[count];
         HingeJoint2D[] joints = new HingeJoint2D[count];
         for (int i = 0; i < count; i++)
         {
             bool isHand = i == count - 1;
-            GameObject link = Part(arm, isHand ? "Hand" : "Link " + i, from + along * (length * (i + 0.5f)), turn);
+            float size = isHand ? handLength : length;
+            Vector2 at = isHand ? handAt : from + along * (length * (i + 0.5f));
+            GameObject link = Part(arm, isHand ? "Hand" : "Link " + i, at, turn);
             links[i] = link.AddComponent<Rigidbody2D>();
             links[i].mass = 0.2f;
             CapsuleCollider2D capsule = link.AddComponent<CapsuleCollider2D>();
-            capsule.size = new Vector2(isHand ? 0.16f : 0.1f, length);
+            capsule.size = new Vector2(isHand ? 0.16f : 0.1f, size);
             joints[i] = link.AddComponent<HingeJoint2D>();
             joints[i].autoConfigureConnectedAnchor = false;
-            joints[i].anchor = new Vector2(0f, length / 2f);
+            joints[i].anchor = new Vector2(0f, size / 2f);
             joints[i].connectedBody = i == 0 ? scene.Head : links[i - 1];
             joints[i].connectedAnchor = i == 0 ? socket : new Vector2(0f, -length / 2f);
             if (isHand)
