@@ -375,10 +375,15 @@ namespace UnityEngine
             return count;
         }
 
-        // One step: forces, then moves, then joints and contacts pull the places right, and the
+        // One step: kinematic bodies move at their speed; dynamic ones take their forces, then move, then joints and contacts pull the places right, and the
         // speeds are what the places moved by.
         public static bool Simulate(float step)
         {
+            foreach (Rigidbody2D moved in World.All<Rigidbody2D>().FindAll(b => b.bodyType == RigidbodyType2D.Kinematic))
+            {
+                moved.position += moved.linearVelocity * step;
+                moved.rotation += moved.angularVelocity * step;
+            }
             List<Rigidbody2D> bodies = World.All<Rigidbody2D>().FindAll(b => b.bodyType == RigidbodyType2D.Dynamic);
             List<HingeJoint2D> joints = World.All<HingeJoint2D>();
             List<Contact> contacts = Contacts(joints);

@@ -1,0 +1,214 @@
+using System.Collections.Generic;
+using UnityEngine;
+using Xunit;
+
+public class ArmTests
+{
+    // Holds the head still in the air, as something else would.
+    private static Scene HeadHeldAt(Vector2 at)
+    {
+        Scene scene = Play.Start();
+        scene.Head.bodyType = RigidbodyType2D.Static;
+        scene.Head.position = at;
+        scene.LeftArm.ResetRope();
+        scene.RightArm.ResetRope();
+        return scene;
+    }
+
+    private static float Stretch(Scene scene, ArmRig arm, float side) =>
+        Vector2.Distance(scene.Head.GetRelativePoint(new Vector2(side, 0f)), arm.Ankle);
+
+    // The left hand pinned on top of the ledge, and the body hung over its right edge.
+    private static Scene HungOverTheLedge()
+    {
+        Scene scene = Play.Start();
+        scene.LeftHand.Body.rotation = 0f;
+        Play.Place(scene.LeftHand.Body, new Vector2(-1.3f, 4.56f));
+        Play.Place(scene.Head, new Vector2(0.5f, 4.6f));
+        scene.LeftArm.ResetRope();
+        scene.RightArm.ResetRope();
+        Play.Frames(25, () => scene.LeftHand.Stick());
+        return scene;
+    }
+
+    [Fact]
+    public void SetUpTurnsTheBuiltLegIntoAFootOnARope()
+    {
+        StandIn.Player.Clear();
+        Scene scene = Scene.Build();
+        Vector2 socket = scene.Head.GetRelativePoint(new Vector2(-0.25f, 0f));
+        List<Vector2> spine = new List<Vector2>();
+        Assert.True(scene.LeftArm.TryGetSpine(spine));
+        Assert.Equal(4, spine.Count);
+        Play.Near(socket, spine[0]);
+
+        scene.Activate();
+        StandIn.Player.Frame();
+        Assert.Null(scene.LeftHand.GetComponent<HingeJoint2D>());
+        Assert.True(scene.LeftArm.TryGetSpine(spine));
+        Assert.Equal(scene.LeftArm.ropePoints + 1, spine.Count);
+        Play.Near(socket, spine[0], 0.01f);
+        Play.Near(scene.LeftArm.Ankle, spine[spine.Count - 1]);
+    }
+
+    [Fact]
+    public void ASlackRopeFallsKeepsItsSpacingAndLiesOnTheFloorNotThroughIt()
+    {
+        Scene scene = HeadHeldAt(new Vector2(0f, 0.6f));
+        scene.LeftHand.Body.bodyType = RigidbodyType2D.Static;
+        scene.LeftHand.Body.position = new Vector2(-1.25f, 0.6f);
+        scene.LeftArm.ResetRope();
+        Play.Frames(150);
+        RopePoints rope = Play.Rope(scene.LeftArm);
+        float lowest = float.MaxValue;
+        for (int i = 0; i < rope.Count; i++)
+        {
+            lowest = Mathf.Min(lowest, rope.GetPoint(i + 1).y);
+            Assert.InRange(Vector2.Distance(rope.GetPoint(i), rope.GetPoint(i + 1)), 0f, rope.Spacing * 1.1f);
+        }
+        // Fallen onto the floor, and kept out of it by the rope's radius.
+        Assert.InRange(lowest, scene.LeftArm.ropeRadius - 0.001f, scene.LeftArm.ropeRadius + 0.01f);
+        Assert.False(rope.IsWrapped());
+        Assert.Equal(Vector2.Distance(rope.GetPoint(0), rope.GetPoint(rope.Count)), rope.TautLength(out _, out _), 3);
+    }
+
+    [Fact]
+    public void TheTautPathWrapsOverAnEdgeAndTheReachIsMeasuredFromIt()
+    {
+        Scene scene = HungOverTheLedge();
+        RopePoints rope = Play.Rope(scene.LeftArm);
+        float taut = rope.TautLength(out _, out _);
+        Assert.True(rope.IsWrapped());
+        Vector2 pivot = rope.GetPoint(rope.Bends[1]);
+        Play.Near(new Vector2(-0.8f, 4.45f), pivot, 0.15f);
+        Assert.Equal(pivot, scene.LeftArm.ReachPivot);
+        Assert.Equal(scene.LeftArm.RopeLength - (taut - Vector2.Distance(rope.GetPoint(0), pivot)), scene.LeftArm.ReachLength, 3);
+        Assert.True(taut > Vector2.Distance(rope.GetPoint(0), rope.GetPoint(rope.Count)) + 0.05f);
+        Assert.True(scene.Head.position.y > 2.5f, "hangs from the edge");
+    }
+
+    [Fact]
+    public void APlantedHandCarriesTheBodyAndAFreeFootIsHeldAtTheRopesLength()
+    {
+        Scene scene = Play.Start();
+        Play.Frames(60, () => scene.LeftHand.Stick());
+        Assert.True(scene.Head.position.y > 1f, "carried off the floor");
+        Assert.InRange(Stretch(scene, scene.LeftArm, -0.25f), 2.5f, 2.5f + 6 * scene.LeftArm.RopeGive);
+
+        scene = HeadHeldAt(new Vector2(0f, 3.5f));
+        Play.Place(scene.RightHand.Body, new Vector2(1f, 3.4f));
+        Play.Frames(100);
+        Assert.InRange(Stretch(scene, scene.RightArm, 0.25f), 2.4f, 2.5f * 1.02f + 0.02f);
+        Assert.True(Mathf.Abs(scene.RightHand.Body.position.x) < 0.5f, "swung under the head");
+    }
+
+    [Fact]
+    public void AFootThatCrossedTheFloorInOneStepIsPutBack()
+    {
+        Scene scene = HeadHeldAt(new Vector2(0f, 1.5f));
+        Play.Place(scene.RightHand.Body, new Vector2(0.8f, 0.5f));
+        StandIn.Player.Frame();
+        Play.Place(scene.RightHand.Body, new Vector2(0.8f, -0.7f));
+        StandIn.Player.Frame();
+        Assert.True(scene.RightHand.Body.position.y > 0f);
+    }
+
+    [Fact]
+    public void AnOverStretchedLegIsBroughtBackToItsLongest()
+    {
+        Scene scene = HeadHeldAt(new Vector2(0f, 2f));
+        Play.Place(scene.LeftHand.Body, new Vector2(-3.2f, 2f));
+        scene.LeftArm.ResetRope();
+        StandIn.Player.Frame();
+        Assert.InRange(Stretch(scene, scene.LeftArm, -0.25f), 2.5f, 2.5f * 1.02f + 0.02f);
+
+        scene = Play.Start();
+        Play.Frames(10, () => scene.LeftHand.Stick());
+        Assert.True(scene.LeftHand.IsAnchored);
+        Play.Place(scene.Head, new Vector2(0f, 0.4f));
+        StandIn.Player.Frame();
+        Assert.InRange(Stretch(scene, scene.LeftArm, -0.25f), 2.5f, 2.5f * 1.02f + 6 * scene.LeftArm.RopeGive + 0.02f);
+    }
+
+    [Fact]
+    public void TheFootLosesItsGripWhileTheRopePullsItAndOnValidateRebuildsItsMaterials()
+    {
+        Scene scene = HeadHeldAt(new Vector2(0f, 3.5f));
+        Collider2D palm = scene.RightHand.GetComponent<Collider2D>();
+        Assert.Equal(0.4f, palm.sharedMaterial.friction);
+        Play.Place(scene.RightHand.Body, new Vector2(1f, 3.4f));
+        Play.Frames(60);
+        Assert.Equal(0f, palm.sharedMaterial.friction);
+
+        scene.Head.position = scene.RightHand.Body.position + new Vector2(-0.5f, 0.5f);
+        Play.Frames(2);
+        Assert.Equal(0f, palm.sharedMaterial.friction);
+        Play.Frames(6);
+        Assert.Equal(0.4f, palm.sharedMaterial.friction);
+
+        Scene.Set(scene.RightArm, "legFriction", 0.9f);
+        scene.RightArm.SendMessage("OnValidate");
+        Assert.Equal(0.9f, palm.sharedMaterial.friction);
+    }
+
+    [Fact]
+    public void AFootRestingOnTheHeadIsLetThroughItAndCollidesAgainOnceClear()
+    {
+        Scene scene = HeadHeldAt(new Vector2(0f, 1.5f));
+        Collider2D palm = scene.RightHand.GetComponent<Collider2D>();
+        Collider2D head = scene.Head.GetComponent<Collider2D>();
+        scene.RightHand.Body.rotation = 0f;
+        Play.Place(scene.RightHand.Body, new Vector2(0f, 1.5f + 0.35f + 0.1f + 0.01f));
+        scene.RightArm.ResetRope();
+        int ignoredAt = -1, restoredAt = -1;
+        for (int frame = 0; frame < 60 && restoredAt < 0; frame++)
+        {
+            StandIn.Player.Frame();
+            bool ignored = Physics2D.GetIgnoreCollision(palm, head);
+            if (ignored && ignoredAt < 0) ignoredAt = frame;
+            if (!ignored && ignoredAt >= 0) restoredAt = frame;
+        }
+        // Resting for over 0.25 s lets it through; once 0.12 clear below, it collides again.
+        Assert.InRange(ignoredAt, 12, 20);
+        Assert.True(restoredAt > ignoredAt);
+        Assert.True(scene.RightHand.Body.position.y < 1.5f - 0.35f);
+    }
+
+    [Fact]
+    public void TheRopeIsDrawnSaggingAndTrailingWhenSlackStraightWhenTautAndRoundAnEdgeWhenWrapped()
+    {
+        List<Vector2> spine = new List<Vector2>();
+        Scene scene = HeadHeldAt(new Vector2(0f, 2f));
+        scene.LeftHand.Body.bodyType = RigidbodyType2D.Static;
+        scene.LeftHand.Body.position = new Vector2(-1.25f, 2f);
+        scene.LeftArm.ResetRope();
+        Play.Frames(20);
+        scene.LeftArm.TryGetSpine(spine);
+        Assert.True(spine[spine.Count / 2].y < 1.7f, "sags");
+
+        // Ends one above the other, both moving right: the rope trails to the left.
+        scene.Head.bodyType = scene.LeftHand.Body.bodyType = RigidbodyType2D.Kinematic;
+        scene.LeftHand.Body.position = new Vector2(-0.25f, 1f);
+        scene.LeftArm.ResetRope();
+        scene.Head.linearVelocity = scene.LeftHand.Body.linearVelocity = new Vector2(4f, 0f);
+        Play.Frames(15);
+        scene.LeftArm.TryGetSpine(spine);
+        Assert.True(spine[spine.Count / 2].x < (spine[0].x + spine[spine.Count - 1].x) / 2f - 0.1f, "trails");
+
+        scene = HeadHeldAt(new Vector2(0f, 3.5f));
+        Play.Place(scene.RightHand.Body, new Vector2(1f, 3.4f));
+        Play.Frames(100);
+        scene.RightArm.TryGetSpine(spine);
+        Vector2 along = (spine[spine.Count - 1] - spine[0]).normalized;
+        foreach (Vector2 point in spine)
+        {
+            Vector2 off = point - spine[0];
+            Assert.True(Mathf.Abs(off.x * along.y - off.y * along.x) < 0.02f, "straight");
+        }
+
+        scene = HungOverTheLedge();
+        scene.LeftArm.TryGetSpine(spine);
+        Vector2 corner = new Vector2(-0.8f, 4.45f);
+        Assert.Contains(spine, point => Vector2.Distance(point, corner) < 0.2f);
+    }
+}
