@@ -103,6 +103,23 @@ public class ArmTests
     }
 
     [Fact]
+    public void AFreeFootSnappedTightIsBrakedWithTheBodyAndSwingsOn()
+    {
+        Scene scene = Play.Start();
+        Play.Place(scene.Head, new Vector2(0f, 2.5f));
+        scene.LeftHand.Body.rotation = 0f;
+        Play.Place(scene.LeftHand.Body, new Vector2(-2.65f, 2.4f));
+        scene.LeftArm.ResetRope();
+        scene.LeftHand.Body.linearVelocity = new Vector2(-10f, 2f);
+        StandIn.Player.Frame();
+        // The stop is shared by mass, so the body is pulled after the foot, and the foot keeps some
+        // of what it lost as swing.
+        Assert.True(scene.Head.linearVelocity.x < -1f);
+        Assert.True(scene.LeftHand.Body.linearVelocity.x > -8f);
+        Assert.True(scene.LeftHand.Body.linearVelocity.y > 4f);
+    }
+
+    [Fact]
     public void AFootThatCrossedTheFloorInOneStepIsPutBack()
     {
         Scene scene = HeadHeldAt(new Vector2(0f, 1.5f));
@@ -209,6 +226,7 @@ public class ArmTests
         scene = HungOverTheLedge();
         scene.LeftArm.TryGetSpine(spine);
         Vector2 corner = new Vector2(-0.8f, 4.45f);
-        Assert.Contains(spine, point => Vector2.Distance(point, corner) < 0.2f);
+        Assert.Contains(spine, point => Vector2.Distance(point, corner) < 0.1f);
+        Assert.InRange(spine.FindAll(point => scene.Ledge.ClosestPoint(point).Equals(point)).Count, 0, 2);
     }
 }

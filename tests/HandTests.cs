@@ -133,6 +133,7 @@ public class HandTests
         while (hand.IsStuck && frames++ < 50) Play.Frames(1, Grab(scene));
         Assert.False(hand.IsStuck);
         Assert.True(hand.Body.position.y < 1.6f, "let go at the face's lower end");
+        Assert.False(hand.HasSomethingInReach, "the face it slid off is refused");
         Play.Frames(40);
         Assert.Equal(0, dust.particleCount);
     }
