@@ -74,7 +74,8 @@ public class Scene
     }
 
     /// An arm from the socket on the head to the hand's centre: three leg links and a small hand,
-    /// each a capsule hinged to the one before, the first to the head.
+    /// each a capsule along its local x, pointing away from the head and hinged to the one before,
+    /// the first to the head.
     private static ArmRig Arm(Scene scene, string name, Vector2 socket, Vector2 handAt)
     {
         const int count = 4;
@@ -84,7 +85,7 @@ public class Scene
         Vector2 from = scene.Head.GetRelativePoint(socket);
         Vector2 along = (handAt - from).normalized;
         float length = (Vector2.Distance(from, handAt) - handLength / 2f) / (count - 1);
-        float turn = Mathf.Atan2(along.y, along.x) * Mathf.Rad2Deg + 90f;
+        float turn = Mathf.Atan2(along.y, along.x) * Mathf.Rad2Deg;
         Rigidbody2D[] links = new Rigidbody2D[count];
         HingeJoint2D[] joints = new HingeJoint2D[count];
         for (int i = 0; i < count; i++)
@@ -96,12 +97,13 @@ public class Scene
             links[i] = link.AddComponent<Rigidbody2D>();
             links[i].mass = 0.2f;
             CapsuleCollider2D capsule = link.AddComponent<CapsuleCollider2D>();
-            capsule.size = new Vector2(isHand ? 0.16f : 0.1f, size);
+            capsule.size = new Vector2(size, isHand ? 0.16f : 0.1f);
+            capsule.direction = CapsuleDirection2D.Horizontal;
             joints[i] = link.AddComponent<HingeJoint2D>();
             joints[i].autoConfigureConnectedAnchor = false;
-            joints[i].anchor = new Vector2(0f, size / 2f);
+            joints[i].anchor = new Vector2(-size / 2f, 0f);
             joints[i].connectedBody = i == 0 ? scene.Head : links[i - 1];
-            joints[i].connectedAnchor = i == 0 ? socket : new Vector2(0f, -length / 2f);
+            joints[i].connectedAnchor = i == 0 ? socket : new Vector2(length / 2f, 0f);
             if (isHand)
             {
                 ArmHand hand = link.AddComponent<ArmHand>();
