@@ -107,7 +107,7 @@ public class HandTests
     }
 
     [Fact]
-    public void AHoldOnTheSteepFaceSlipsAfterItsDelayThrowingDustAndLetsGoWhereTheFaceEnds()
+    public void AHoldOnTheSteepFaceSlipsAfterItsDelayAndLetsGoWhereTheFaceEnds()
     {
         Scene scene = Play.Start();
         ArmHand hand = scene.RightHand;
@@ -120,20 +120,29 @@ public class HandTests
         Assert.True(hand.IsSlipping);
         Assert.True(hand.Body.position.y < top);
 
-        ParticleSystem dust = hand.GetComponentInChildren<ParticleSystem>();
-        ParticleSystem.Particle[] puffs = new ParticleSystem.Particle[8];
-        Assert.InRange(dust.GetParticles(puffs), 1, 5);
-        Assert.True(Vector2.Distance(puffs[0].position, hand.Body.position) < 0.5f);
-        float alpha = puffs[0].GetCurrentColor(dust).a;
-        StandIn.Player.Frame();
-        dust.GetParticles(puffs);
-        Assert.True(puffs[0].GetCurrentColor(dust).a < alpha, "fades");
-
         int frames = 0;
         while (hand.IsStuck && frames++ < 50) Play.Frames(1, Grab(scene));
         Assert.False(hand.IsStuck);
         Assert.True(hand.Body.position.y < 1.6f, "let go at the face's lower end");
         Assert.False(hand.HasSomethingInReach, "the face it slid off is refused");
+    }
+
+    [Fact]
+    public void EachSlipStepThrowsAPuffAtTheHoldThatFadesOut()
+    {
+        Scene scene = Play.Start();
+        ArmHand hand = scene.RightHand;
+        int frames = 0;
+        while (!hand.IsSlipping && frames++ < 40) Play.Frames(1, Grab(scene));
+        Play.Frames(4, Grab(scene));
+        ParticleSystem dust = hand.GetComponentInChildren<ParticleSystem>();
+        ParticleSystem.Particle[] puffs = new ParticleSystem.Particle[8];
+        Assert.Equal(5, dust.GetParticles(puffs));
+        Assert.True(Vector2.Distance(puffs[4].position, hand.Body.position) < 0.3f);
+        float alpha = puffs[0].GetCurrentColor(dust).a;
+        StandIn.Player.Frame();
+        dust.GetParticles(puffs);
+        Assert.True(puffs[0].GetCurrentColor(dust).a < alpha, "fades");
         Play.Frames(40);
         Assert.Equal(0, dust.particleCount);
     }
