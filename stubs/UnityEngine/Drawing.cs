@@ -61,10 +61,7 @@ namespace UnityEngine
 
     public class Texture2D : Object
     {
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
-
-        public int width { get; }
-        public int height { get; }
+        public Texture2D(int width, int height) { }
     }
 
     public class Renderer : Component

@@ -57,8 +57,6 @@ namespace UnityEngine
         internal float angle;
 
         public static Quaternion Euler(float x, float y, float z) => new Quaternion { angle = z };
-
-        public Vector3 eulerAngles => new Vector3(0f, 0f, ((angle % 360f) + 360f) % 360f);
     }
 
     public struct Color

@@ -433,7 +433,7 @@ namespace UnityEngine
                     Rigidbody2D a = solid[i].attachedRigidbody, b = solid[j].attachedRigidbody;
                     if (a == b || ignored.Contains((solid[i], solid[j]))) continue;
                     if (Moves(a) == null && Moves(b) == null) continue;
-                    if (joints.Exists(h => h.enabled && !h.enableCollision
+                    if (joints.Exists(h => h.enabled && !h.enableCollision && h.connectedBody != null
                         && ((h.body == a && h.connectedBody == b) || (h.body == b && h.connectedBody == a)))) continue;
                     contacts.Add(new Contact(solid[i], solid[j]));
                 }
