@@ -1,3 +1,4 @@
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -11,7 +12,11 @@ public class CharacterTests
         Collider2D left = scene.LeftHand.GetComponent<Collider2D>();
         Collider2D right = scene.RightHand.GetComponent<Collider2D>();
 
-        Assert.Equal(new[] { scene.LeftHand.Body }, scene.LeftHand.transform.parent.GetComponentsInChildren<Rigidbody2D>());
+        Rigidbody2D link = ((Rigidbody2D[])typeof(ArmRig).GetField("links", BindingFlags.Instance | BindingFlags.NonPublic)
+            .GetValue(scene.LeftArm))[0];
+
+        Assert.False(link.gameObject.activeSelf);
+        Assert.False(scene.Character.Owns(link.GetComponent<Collider2D>()));
         Assert.Equal(0.35f, scene.LeftHand.Body.mass);
         Assert.True(scene.RightHand.Body.freezeRotation);
         Assert.True(scene.Character.Owns(head) && scene.Character.Owns(left) && scene.Character.Owns(right));
