@@ -10,8 +10,8 @@ public class HandTests
         scene.RightHand.Stick();
     };
 
-    // Puts a hand, upright, with the end of its palm the given gap under the ledge.
-    private static void UnderLedge(Scene scene, ArmHand hand, float x, float gap)
+    // Puts a hand, level, with the top of its palm the given gap under the ledge.
+    private static void UnderLedge(ArmHand hand, float x, float gap)
     {
         CapsuleCollider2D palm = hand.GetComponent<CapsuleCollider2D>();
         hand.Body.rotation = 0f;
@@ -23,8 +23,8 @@ public class HandTests
     {
         Scene scene = Play.Start();
         StandIn.Player.Frame();
-        UnderLedge(scene, scene.LeftHand, -1.6f, 0.02f);
-        UnderLedge(scene, scene.RightHand, -1.0f, 0.1f);
+        UnderLedge(scene.LeftHand, -1.6f, 0.02f);
+        UnderLedge(scene.RightHand, -1.0f, 0.1f);
         scene.LeftHand.Stick();
         scene.RightHand.Stick();
 
@@ -45,7 +45,7 @@ public class HandTests
     public void AHandThatMovedFindsWhatIsNearItNow()
     {
         Scene scene = Play.Start();
-        UnderLedge(scene, scene.LeftHand, -1.6f, 0.1f);
+        UnderLedge(scene.LeftHand, -1.6f, 0.1f);
         Assert.True(scene.LeftHand.HasSomethingInReach);
         Play.Place(scene.LeftHand.Body, new Vector2(0f, 3f));
         StandIn.Player.Frame();
@@ -97,7 +97,7 @@ public class HandTests
     {
         Scene scene = Play.Start();
         Collider2D palm = scene.LeftHand.GetComponent<Collider2D>();
-        UnderLedge(scene, scene.LeftHand, -1.6f, -0.1f);
+        UnderLedge(scene.LeftHand, -1.6f, -0.1f);
         scene.LeftHand.Stick();
         scene.LeftHand.Release();
         StandIn.Player.Frame();
