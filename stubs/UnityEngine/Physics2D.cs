@@ -393,10 +393,8 @@ namespace UnityEngine
             {
                 Rigidbody2D body = bodies[i];
                 body.linearVelocity += (gravity * body.gravityScale + body.force / body.mass) * step;
-                if (!body.freezeRotation && body.inertia > 0f)
-                {
-                    body.angularVelocity += body.torque / body.inertia * Mathf.Rad2Deg * step;
-                }
+                float inertia = body.freezeRotation ? 0f : body.inertia;
+                if (inertia > 0f) body.angularVelocity += body.torque / inertia * Mathf.Rad2Deg * step;
                 body.force = Vector2.zero;
                 body.torque = 0f;
                 from[i] = body.position;
@@ -469,6 +467,8 @@ namespace UnityEngine
             private readonly Collider2D a, b;
             private readonly Rigidbody2D bodyA, bodyB;
             private readonly Vector2 startA, startB;
+            // Each body's share of a push, by inverse mass.
+            private readonly float shareA, shareB;
             private float pushed;
             private Vector2 normal;
 
@@ -480,6 +480,16 @@ namespace UnityEngine
                 bodyB = Moves(b.attachedRigidbody);
                 startA = bodyA != null ? bodyA.position : Vector2.zero;
                 startB = bodyB != null ? bodyB.position : Vector2.zero;
+                float giveA = bodyA != null ? 1f / bodyA.mass : 0f, giveB = bodyB != null ? 1f / bodyB.mass : 0f;
+                shareA = giveA / (giveA + giveB);
+                shareB = giveB / (giveA + giveB);
+            }
+
+            // Moves A back and B on along the push, each by its share.
+            private void Move(Vector2 apart)
+            {
+                if (bodyA != null) bodyA.position -= apart * shareA;
+                if (bodyB != null) bodyB.position += apart * shareB;
             }
 
             // Pushes the two out of each other, split by mass.
@@ -488,11 +498,8 @@ namespace UnityEngine
                 ColliderDistance2D gap = Shape.Distance(a.Shape(), b.Shape());
                 if (gap.distance >= 0f) return;
                 normal = -gap.normal;
-                float giveA = bodyA != null ? 1f / bodyA.mass : 0f, giveB = bodyB != null ? 1f / bodyB.mass : 0f;
-                float depth = -gap.distance;
-                if (bodyA != null) bodyA.position -= normal * (depth * giveA / (giveA + giveB));
-                if (bodyB != null) bodyB.position += normal * (depth * giveB / (giveA + giveB));
-                pushed += depth;
+                Move(normal * -gap.distance);
+                pushed -= gap.distance;
             }
 
             // Friction: the sliding along the contact this step is held back by up to the square
@@ -505,9 +512,7 @@ namespace UnityEngine
                 Vector2 across = new Vector2(-normal.y, normal.x);
                 float slide = Vector2.Dot(moved, across);
                 float held = Mathf.Min(Mathf.Abs(slide), MathF.Sqrt(a.Friction * b.Friction) * pushed) * Mathf.Sign(slide);
-                float giveA = bodyA != null ? 1f / bodyA.mass : 0f, giveB = bodyB != null ? 1f / bodyB.mass : 0f;
-                if (bodyA != null) bodyA.position += across * (held * giveA / (giveA + giveB));
-                if (bodyB != null) bodyB.position -= across * (held * giveB / (giveA + giveB));
+                Move(across * -held);
             }
         }
     }
