@@ -46,13 +46,39 @@ namespace UnityEngine
         internal Vector2 force;
         internal float torque;
 
-        public RigidbodyType2D bodyType { get; set; }
+        private RigidbodyType2D type;
+        private Vector2 velocity;
+        private float spin;
+
+        // A static body has no speed: made static it stops, and a speed written to it does nothing.
+        public RigidbodyType2D bodyType
+        {
+            get => type;
+            set
+            {
+                type = value;
+                if (value != RigidbodyType2D.Static) return;
+                velocity = Vector2.zero;
+                spin = 0f;
+            }
+        }
+
         public float mass { get; set; } = 1f;
         public float gravityScale { get; set; } = 1f;
         public bool freezeRotation { get; set; }
-        public Vector2 linearVelocity { get; set; }
+
+        public Vector2 linearVelocity
+        {
+            get => velocity;
+            set { if (type != RigidbodyType2D.Static) velocity = value; }
+        }
+
         // Degrees a second.
-        public float angularVelocity { get; set; }
+        public float angularVelocity
+        {
+            get => spin;
+            set { if (type != RigidbodyType2D.Static) spin = value; }
+        }
 
         public Vector2 position
         {
@@ -611,19 +637,19 @@ namespace UnityEngine
             return most;
         }
 
-        // Where the core reaches furthest along a direction, the middle of a face that lies square to it.
-        private Vector2 Furthest(Vector2 along)
+        // How far across the points of the core that reach furthest along a direction run: one
+        // point, or a face that lies square to it.
+        private void Span(Vector2 along, Vector2 across, out float low, out float high)
         {
             float most = Reach(along);
-            Vector2 sum = Vector2.zero;
-            int count = 0;
+            low = float.PositiveInfinity;
+            high = float.NegativeInfinity;
             foreach (Vector2 p in core)
             {
                 if (Vector2.Dot(p, along) < most - 1e-4f) continue;
-                sum += p;
-                count++;
+                low = Mathf.Min(low, Vector2.Dot(p, across));
+                high = Mathf.Max(high, Vector2.Dot(p, across));
             }
-            return sum / count;
         }
 
         public static ColliderDistance2D Distance(Shape a, Shape b)
@@ -653,7 +679,13 @@ namespace UnityEngine
                     gap = -overlap;
                     toB = axis;
                 }
-                pointB = b.Furthest(-toB) - toB * b.radius;
+                // pointB lies on b's face, in the middle of where the deepest parts of the two overlap
+                // across the way out.
+                Vector2 across = new Vector2(-toB.y, toB.x);
+                a.Span(toB, across, out float lowA, out float highA);
+                b.Span(-toB, across, out float lowB, out float highB);
+                float middle = (Mathf.Max(lowA, lowB) + Mathf.Min(highA, highB)) / 2f;
+                pointB = toB * -(b.Reach(-toB) + b.radius) + across * middle;
             }
             float distance = gap - a.radius - b.radius;
             return new ColliderDistance2D
