@@ -39,6 +39,15 @@ public class HandTests
         Assert.True(scene.RightHand.Body.linearVelocity.y > 0f, "pulled up towards the ledge");
         scene.LeftHand.Stick();
         Assert.Single(scene.LeftHand.GetComponents<HingeJoint2D>());
+
+        // A palm sunk past its radius into the ledge, off the ledge's centre, is pinned where it is.
+        scene.LeftHand.Release();
+        StandIn.Player.Frame();
+        UnderLedge(scene.LeftHand, -1.05f, -0.1f);
+        scene.LeftHand.Stick();
+        pin = scene.LeftHand.GetComponent<HingeJoint2D>();
+        Play.Near(new Vector2(-1.05f, 3.95f), pin.connectedAnchor);
+        Play.Near(new Vector2(0f, 0.08f), pin.anchor);
     }
 
     [Fact]
