@@ -66,7 +66,7 @@ public class Scene
         return part;
     }
 
-    private static BoxCollider2D Box(GameObject parent, string name, Vector2 at, Vector2 size, float turn)
+    public static BoxCollider2D Box(GameObject parent, string name, Vector2 at, Vector2 size, float turn)
     {
         BoxCollider2D box = Part(parent, name, at, turn).AddComponent<BoxCollider2D>();
         box.size = size;

@@ -15,6 +15,18 @@ public class ArmTests
         return scene;
     }
 
+    // The head and the left foot both held still, the foot pointing away from the head, and the
+    // rope laid between them.
+    private static Scene RopeHeldBetween(Vector2 head, Vector2 foot)
+    {
+        Scene scene = HeadHeldAt(head);
+        scene.LeftHand.Body.bodyType = RigidbodyType2D.Static;
+        scene.LeftHand.Body.rotation = 180f;
+        scene.LeftHand.Body.position = foot;
+        scene.LeftArm.ResetRope();
+        return scene;
+    }
+
     private static float Stretch(Scene scene, ArmRig arm, float side) =>
         Vector2.Distance(scene.Head.GetRelativePoint(new Vector2(side, 0f)), arm.Ankle);
 
@@ -54,10 +66,7 @@ public class ArmTests
     [Fact]
     public void ASlackRopeFallsKeepsItsSpacingAndLiesOnTheFloorNotThroughIt()
     {
-        Scene scene = HeadHeldAt(new Vector2(0f, 0.6f));
-        scene.LeftHand.Body.bodyType = RigidbodyType2D.Static;
-        scene.LeftHand.Body.position = new Vector2(-1.25f, 0.6f);
-        scene.LeftArm.ResetRope();
+        Scene scene = RopeHeldBetween(new Vector2(0f, 0.6f), new Vector2(-1.25f, 0.6f));
         Play.Frames(150);
         RopePoints rope = Play.Rope(scene.LeftArm);
         float lowest = float.MaxValue;
@@ -70,6 +79,45 @@ public class ArmTests
         Assert.InRange(lowest, scene.LeftArm.ropeRadius - 0.001f, scene.LeftArm.ropeRadius + 0.01f);
         Assert.False(rope.IsWrapped());
         Assert.Equal(Vector2.Distance(rope.GetPoint(0), rope.GetPoint(rope.Count)), rope.TautLength(out _, out _), 3);
+    }
+
+    [Fact]
+    public void ASlackRopeBendsNowhereSharplyAndNoPointStraysOutOfReachOfEitherEnd()
+    {
+        Scene scene = RopeHeldBetween(new Vector2(0f, 2f), new Vector2(-1.25f, 2f));
+        RopePoints rope = Play.Rope(scene.LeftArm);
+        // Two links turning by ropeMaxBend span this across their joint.
+        float across = 2f * rope.Spacing * Mathf.Cos(scene.LeftArm.ropeMaxBend * 0.5f * Mathf.Deg2Rad);
+        for (int frame = 0; frame < 20; frame++)
+        {
+            StandIn.Player.Frame();
+            for (int i = 1; i < rope.Count; i++)
+            {
+                Vector2 point = rope.GetPoint(i);
+                Assert.True(Vector2.Distance(rope.GetPoint(i - 1), rope.GetPoint(i + 1)) > across - 0.01f, "no kink");
+                Assert.True(Vector2.Distance(point, rope.GetPoint(0)) <= i * rope.Spacing + 0.001f, "in reach of the socket");
+                Assert.True(Vector2.Distance(point, rope.GetPoint(rope.Count)) <= (rope.Count - i) * rope.Spacing + 0.001f, "in reach of the foot");
+            }
+        }
+    }
+
+    [Fact]
+    public void ARopeYankedDownOntoAThinBarCatchesOnItRatherThanPassingThrough()
+    {
+        Scene scene = Play.Start(built => Scene.Box(built.Level, "Bar", new Vector2(-1.375f, 2.9f), new Vector2(0.6f, 0.02f), 0f));
+        Rigidbody2D foot = scene.LeftHand.Body;
+        scene.Head.bodyType = foot.bodyType = RigidbodyType2D.Kinematic;
+        scene.Head.position = new Vector2(0f, 3f);
+        foot.rotation = 180f;
+        foot.position = new Vector2(-2.6f, 3f);
+        scene.LeftArm.ResetRope();
+        StandIn.Player.Frame();
+        // The ends drop 0.8 in one step, past both ends of the bar, so the points over it skip it.
+        scene.Head.position += new Vector2(0f, -0.8f);
+        foot.position += new Vector2(0f, -0.8f);
+        Play.Frames(30);
+        RopePoints rope = Play.Rope(scene.LeftArm);
+        Assert.Equal(2.91f + scene.LeftArm.ropeRadius, rope.GetPoint(rope.Count / 2).y, 2);
     }
 
     [Fact]
@@ -139,6 +187,41 @@ public class ArmTests
     }
 
     [Fact]
+    public void AFreeFootHookedOverAnEdgeIsHeldLikeAPlantedOne()
+    {
+        Scene scene = Play.Start();
+        // Lying on the ledge with its ankle just past the edge, the rope hanging straight down from
+        // it 0.1 past its length.
+        scene.LeftHand.Body.rotation = 180f;
+        Play.Place(scene.LeftHand.Body, new Vector2(-0.85f, 4.53f));
+        Play.Place(scene.Head, new Vector2(-0.5f, 1.93f));
+        scene.LeftArm.ResetRope();
+        StandIn.Player.Frame();
+        Assert.False(scene.LeftHand.IsStuck);
+        Assert.True(scene.Head.linearVelocity.y > 0.1f, "carried up on the stretched leg");
+    }
+
+    [Fact]
+    public void AFreeFootBesideAPlantedOneTakesUpPartOfThatLegsStretch()
+    {
+        // The left leg planted under the ledge at about its length; the right rope slack.
+        Scene scene = HeadHeldAt(new Vector2(-1.35f, 1.36f));
+        StandIn.Player.Frame();
+        scene.LeftHand.Body.rotation = scene.RightHand.Body.rotation = 0f;
+        Play.Place(scene.LeftHand.Body, new Vector2(-1.6f, 3.86f));
+        scene.LeftHand.Stick();
+        foreach ((float x, float drawn) in new[] { (-1f, 0.025f), (0.5f, 0f) })
+        {
+            Play.Place(scene.RightHand.Body, new Vector2(x, 3.3f));
+            scene.LeftArm.ResetRope();
+            scene.RightArm.ResetRope();
+            StandIn.Player.Frame();
+            // Gravity alone takes it 0.004 down in a step; within feetTogether it is drawn in too.
+            Assert.InRange(3.3f - 0.004f - scene.RightHand.Body.position.y, drawn - 0.001f, drawn + 0.005f);
+        }
+    }
+
+    [Fact]
     public void AFootThatCrossedTheFloorInOneStepIsPutBack()
     {
         Scene scene = HeadHeldAt(new Vector2(0f, 1.5f));
@@ -180,6 +263,31 @@ public class ArmTests
         Play.Place(scene.Head, new Vector2(0f, 0.4f));
         StandIn.Player.Frame();
         Assert.InRange(Stretch(scene, scene.LeftArm, -0.25f), 2.5f, 2.5f * 1.02f + 6 * scene.LeftArm.RopeGive + 0.02f);
+    }
+
+    [Fact]
+    public void AFreeFootTurnsAwayFromTheHeadEasedAndCappedAndAStuckOneIsLeftAsItIs()
+    {
+        Scene scene = HeadHeldAt(new Vector2(0f, 2f));
+        Rigidbody2D foot = scene.LeftHand.Body;
+        foot.bodyType = RigidbodyType2D.Kinematic;
+        foot.rotation = 90f;
+        Play.Place(foot, new Vector2(-1.5f, 2f));
+        scene.LeftArm.ResetRope();
+        StandIn.Player.Frame();
+        // 90 degrees off turns by the cap, 720 a second; 5 off by the ease, 28% of it.
+        Assert.Equal(90f + 14.4f, foot.rotation, 3);
+        foot.rotation = 175f;
+        StandIn.Player.Frame();
+        Assert.InRange(foot.rotation, 176.2f, 176.9f);
+
+        scene.LeftHand.Body.bodyType = RigidbodyType2D.Dynamic;
+        scene.LeftHand.Body.rotation = 0f;
+        Play.Place(scene.LeftHand.Body, new Vector2(-1.2f, 3.86f));
+        scene.LeftHand.Stick();
+        Play.Frames(5);
+        Assert.True(scene.LeftHand.IsStuck);
+        Assert.Equal(0f, scene.LeftHand.Body.rotation);
     }
 
     [Fact]
@@ -230,10 +338,7 @@ public class ArmTests
     public void TheRopeIsDrawnSaggingAndTrailingWhenSlackStraightWhenTautAndRoundAnEdgeWhenWrapped()
     {
         List<Vector2> spine = new List<Vector2>();
-        Scene scene = HeadHeldAt(new Vector2(0f, 2f));
-        scene.LeftHand.Body.bodyType = RigidbodyType2D.Static;
-        scene.LeftHand.Body.position = new Vector2(-1.25f, 2f);
-        scene.LeftArm.ResetRope();
+        Scene scene = RopeHeldBetween(new Vector2(0f, 2f), new Vector2(-1.25f, 2f));
         Play.Frames(20);
         scene.LeftArm.TryGetSpine(spine);
         Assert.True(spine[spine.Count / 2].y < 1.7f, "sags");
@@ -263,5 +368,21 @@ public class ArmTests
         Vector2 corner = new Vector2(-0.8f, 4.45f);
         Assert.Contains(spine, point => Vector2.Distance(point, corner) < 0.1f);
         Assert.InRange(spine.FindAll(point => scene.Ledge.ClosestPoint(point).Equals(point)).Count, 0, 2);
+    }
+
+    [Fact]
+    public void TheDrawnBowIsCutShortBySomethingInItsWayAndComesBackOnceItIsGone()
+    {
+        // A slack rope held 0.4 over the ledge: its bow, 0.6 deep, would reach into it.
+        Scene scene = RopeHeldBetween(new Vector2(-1f, 4.85f), new Vector2(-2.15f, 4.85f));
+        List<Vector2> spine = new List<Vector2>();
+        Play.Frames(20);
+        scene.LeftArm.TryGetSpine(spine);
+        Assert.Equal(4.45f + scene.LeftArm.ropeRadius, spine[spine.Count / 2].y, 2);
+
+        scene.Ledge.gameObject.SetActive(false);
+        Play.Frames(20);
+        scene.LeftArm.TryGetSpine(spine);
+        Assert.Equal(4.85f - scene.LeftArm.ropeMaxBow, spine[spine.Count / 2].y, 2);
     }
 }

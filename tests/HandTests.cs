@@ -137,6 +137,20 @@ public class HandTests
     }
 
     [Fact]
+    public void AHoldSlippingDownTheFaceStopsAtSomethingSolidBelowAndStaysStuck()
+    {
+        Scene scene = Play.Start(built => Scene.Box(built.Level, "Step",
+            built.Face.transform.TransformPoint(new Vector2(-0.25f, -0.3f)), new Vector2(0.2f, 0.1f), -20f));
+        Play.Frames(40, Grab(scene));
+        Vector2 held = scene.RightHand.Body.position;
+        Play.Frames(40, Grab(scene));
+        Assert.True(scene.RightHand.IsStuck);
+        Assert.False(scene.RightHand.IsSlipping);
+        Assert.Equal(held, scene.RightHand.Body.position);
+        Assert.True(held.y > 2.25f, "above the step");
+    }
+
+    [Fact]
     public void EachSlipStepThrowsAPuffAtTheHoldThatFadesOut()
     {
         Scene scene = Play.Start();
