@@ -15,13 +15,14 @@ public class ArmTests
         return scene;
     }
 
-    // The head and the left foot both held still, the foot pointing away from the head, and the
-    // rope laid between them.
-    private static Scene RopeHeldBetween(Vector2 head, Vector2 foot)
+    // The head and the left foot both held, the foot pointing away from the head unless turned,
+    // and the rope laid between them.
+    private static Scene RopeHeldBetween(Vector2 head, Vector2 foot,
+        RigidbodyType2D footType = RigidbodyType2D.Static, float turn = 180f)
     {
         Scene scene = HeadHeldAt(head);
-        scene.LeftHand.Body.bodyType = RigidbodyType2D.Static;
-        scene.LeftHand.Body.rotation = 180f;
+        scene.LeftHand.Body.bodyType = footType;
+        scene.LeftHand.Body.rotation = turn;
         scene.LeftHand.Body.position = foot;
         scene.LeftArm.ResetRope();
         return scene;
@@ -235,13 +236,9 @@ public class ArmTests
     [Fact]
     public void AFreeFootJustPastTheRopesLengthIsDrawnBackByAShareOfTheStretch()
     {
-        Scene scene = HeadHeldAt(new Vector2(0f, 2f));
-        Rigidbody2D foot = scene.LeftHand.Body;
-        foot.bodyType = RigidbodyType2D.Kinematic;
         // Pointing away from the head, as LineUpFoot keeps it, with the ankle 2.545 out.
-        foot.rotation = 180f;
-        Play.Place(foot, new Vector2(-0.25f - 2.545f - 0.1f, 2f));
-        scene.LeftArm.ResetRope();
+        Scene scene = RopeHeldBetween(new Vector2(0f, 2f), new Vector2(-0.25f - 2.545f - 0.1f, 2f), RigidbodyType2D.Kinematic);
+        Rigidbody2D foot = scene.LeftHand.Body;
         StandIn.Player.Frame();
         // 30% of the 0.025 past the 0.02 tolerance, towards the head.
         Assert.InRange(foot.position.x + 0.25f + 2.545f + 0.1f, 0.0072f, 0.0078f);
@@ -268,12 +265,8 @@ public class ArmTests
     [Fact]
     public void AFreeFootTurnsAwayFromTheHeadEasedAndCappedAndAStuckOneIsLeftAsItIs()
     {
-        Scene scene = HeadHeldAt(new Vector2(0f, 2f));
+        Scene scene = RopeHeldBetween(new Vector2(0f, 2f), new Vector2(-1.5f, 2f), RigidbodyType2D.Kinematic, 90f);
         Rigidbody2D foot = scene.LeftHand.Body;
-        foot.bodyType = RigidbodyType2D.Kinematic;
-        foot.rotation = 90f;
-        Play.Place(foot, new Vector2(-1.5f, 2f));
-        scene.LeftArm.ResetRope();
         StandIn.Player.Frame();
         // 90 degrees off turns by the cap, 720 a second; 5 off by the ease, 28% of it.
         Assert.Equal(90f + 14.4f, foot.rotation, 3);
