@@ -401,7 +401,8 @@ public class ArmRig : MonoBehaviour
     }
 
     // Where the foot's reach is measured from, and how long it may be. Over
-    // an edge, the part of the rope up to the edge is taken off the length.
+    // an edge, the part of the rope past the edge, out to the foot, is taken
+    // off the length, which leaves how far the body may swing round the edge.
     private void UpdateReach(float taut)
     {
         if (rope.IsWrapped())
