@@ -117,7 +117,7 @@ public class ArmHand : MonoBehaviour
 
     /// <summary>The palm's centre, in the world.</summary>
     public Vector2 PalmCentre =>
-        (Vector2)transform.TransformPoint(palm.offset);
+        transform.TransformPoint(palm.offset);
 
     /// <summary>
     /// Pin this hand to whatever surface its palm is over, or pull it towards
@@ -311,7 +311,7 @@ public class ArmHand : MonoBehaviour
     {
         // With no connected body, the anchor is already in world space.
         if (stickJoint.connectedBody == null) return stickJoint.connectedAnchor;
-        return (Vector2)stickJoint.connectedBody.transform
+        return stickJoint.connectedBody.transform
             .TransformPoint(stickJoint.connectedAnchor);
     }
 

@@ -965,8 +965,8 @@ public class ArmRig : MonoBehaviour
             return FillBuiltLeg(result);
         }
 
-        Vector2 start = (Vector2)body.transform.TransformPoint(socketLocal);
-        Vector2 end = (Vector2)hand.transform.TransformPoint(ankleLocal);
+        Vector2 start = body.transform.TransformPoint(socketLocal);
+        Vector2 end = hand.transform.TransformPoint(ankleLocal);
         shape.Fill(start, end, result);
         return true;
     }
@@ -979,14 +979,14 @@ public class ArmRig : MonoBehaviour
         foreach (HingeJoint2D joint in joints)
         {
             if (joint == null) return false;
-            Vector2 stated = (Vector2)joint.transform.TransformPoint(joint.anchor);
+            Vector2 stated = joint.transform.TransformPoint(joint.anchor);
             if (joint.connectedBody == null)
             {
                 result.Add(stated);
             }
             else
             {
-                Vector2 away = (Vector2)joint.connectedBody.transform.TransformPoint(joint.connectedAnchor);
+                Vector2 away = joint.connectedBody.transform.TransformPoint(joint.connectedAnchor);
                 // Midway between the anchors of both ends, since a stretched joint holds them
                 // apart.
                 result.Add((stated + away) * 0.5f);
