@@ -882,7 +882,7 @@ public class ArmRig : MonoBehaviour
         float max = ropeLength * MaxReach;
         if (hand.IsAnchored)
         {
-            max += ropeGive * 6f;
+            max += ropeGive * MaxGive;
         }
         if (length <= max) return;
 

@@ -83,8 +83,8 @@ public class RopeShape
         }
 
         // Shortened quickly, eased back more slowly.
-        float rate = 1f;
-        // Room falls at BackOffSpeed and grows back at a rate of 1.
+        float rate = BackOnSpeed;
+        // Room falls at BackOffSpeed and grows back at BackOnSpeed.
         if (room < bowRoom)
         {
             rate = BackOffSpeed;
