@@ -291,10 +291,10 @@ public class ArmRig : MonoBehaviour
         // the body is moved by something else. If the body has come adrift
         // of the rope, the rope is laid again.
         Vector2 start = body.GetRelativePoint(socketLocal);
-        Vector2 first = start - rope.GetPoint(0);
+        Vector2 drift = start - rope.GetPoint(0);
         // Drifting more than ropeLength, 2.5 by default, from the rope's first point lays the rope
         // afresh.
-        if (first.sqrMagnitude > ropeLength * ropeLength)
+        if (drift.sqrMagnitude > ropeLength * ropeLength)
         {
             ResetRope();
         }
@@ -340,14 +340,14 @@ public class ArmRig : MonoBehaviour
         {
             // This is 0.12 whenever the other leg is within 0.13 of its length or longer. It is
             // less only when that leg is slacker.
-            float recent = Mathf.Min(other.stretch + TogetherLead, TogetherPull);
-            over = Mathf.Max(over, recent);
+            float shared = Mathf.Min(other.stretch + TogetherLead, TogetherPull);
+            over = Mathf.Max(over, shared);
         }
 
         // How fast the body and the foot are parting along the rope.
-        float bodyMonth = -Vector2.Dot(body.linearVelocity, direction);
-        float footMonth = -Vector2.Dot(foot.linearVelocity, towardHead);
-        float parting = bodyMonth + footMonth;
+        float bodyParting = -Vector2.Dot(body.linearVelocity, direction);
+        float footParting = -Vector2.Dot(foot.linearVelocity, towardHead);
+        float parting = bodyParting + footParting;
 
         // What the gap is doing once its slack is used up, in metres a
         // second.
@@ -378,8 +378,8 @@ public class ArmRig : MonoBehaviour
                 // The momentum the spring gave the body goes to the foot and what it holds. A gain
                 // of 0.5 m/s on a body of 1 gives a lone foot of 0.35 about 1.43 m/s toward the
                 // head.
-                float ease = gain * body.mass / (foot.mass + HeldMass());
-                ChangeFootSpeed(towardHead * ease);
+                float footGain = gain * body.mass / (foot.mass + HeldMass());
+                ChangeFootSpeed(towardHead * footGain);
             }
         }
         else if (closing > 0f)
@@ -408,10 +408,10 @@ public class ArmRig : MonoBehaviour
         if (rope.IsWrapped())
         {
             reachPivot = rope.GetPoint(rope.Bends[1]);
-            float end = Vector2.Distance(rope.GetPoint(0), reachPivot);
-            float inside = taut - end;
+            float toEdge = Vector2.Distance(rope.GetPoint(0), reachPivot);
+            float pastEdge = taut - toEdge;
             // Never shorter than 0.1, even when the rope past the edge is longer than ropeLength.
-            reachLength = Mathf.Max(FootGripAfter, ropeLength - inside);
+            reachLength = Mathf.Max(FootGripAfter, ropeLength - pastEdge);
         }
         else
         {
@@ -553,10 +553,10 @@ public class ArmRig : MonoBehaviour
         foot.linearVelocity -= awayFromHead * (speed * settle);
 
         float assist = Mathf.InverseLerp(CarryFrom, CarryFullBy, speed);
-        float developmentSens = foot.gravityScale * dt * swingCarry * assist;
+        float relief = foot.gravityScale * dt * swingCarry * assist;
         // This cancels that share of the foot's gravity for the step. At full assist with
         // swingCarry 0.8, the foot falls under a fifth of its usual pull.
-        Vector2 deceleration = Physics2D.gravity * developmentSens;
+        Vector2 deceleration = Physics2D.gravity * relief;
         foot.linearVelocity -= deceleration * SwingHelp();
     }
 
@@ -581,23 +581,23 @@ public class ArmRig : MonoBehaviour
         Vector2 pivot = other.Ankle;
         Vector2 around = body.position - pivot;
         Vector2 strand = foot.position - pivot;
-        float ranging = around.sqrMagnitude;
+        float aroundSquared = around.sqrMagnitude;
         float legLength = strand.magnitude;
         // Near the pivot the turn rate means little. A body within 0.5 of the planted foot, or a
         // free foot within 0.5 of it, gets no help.
-        if (ranging < 0.25f || legLength < 0.5f) return;
+        if (aroundSquared < 0.25f || legLength < 0.5f) return;
 
         // The body's angular speed about the planted foot.
-        Vector2 orl = body.linearVelocity;
+        Vector2 bodyVelocity = body.linearVelocity;
         // The cross product over the squared distance gives the body's turn in radians a second.
         // Help starts at 1.5 and is full by 3.
-        float along = (around.x * orl.y - around.y * orl.x) / ranging;
-        float assist = Mathf.InverseLerp(FollowFrom, FollowFullBy, Mathf.Abs(along));
+        float turnRate = (around.x * bodyVelocity.y - around.y * bodyVelocity.x) / aroundSquared;
+        float assist = Mathf.InverseLerp(FollowFrom, FollowFullBy, Mathf.Abs(turnRate));
         if (assist <= 0f) return;
 
-        Vector2 tangent = new Vector2(-strand.y, strand.x) * (Mathf.Sign(along) / legLength);
-        float orbit = Mathf.Abs(along) * legLength;
-        float cap = FollowReach * orl.magnitude;
+        Vector2 tangent = new Vector2(-strand.y, strand.x) * (Mathf.Sign(turnRate) / legLength);
+        float orbit = Mathf.Abs(turnRate) * legLength;
+        float cap = FollowReach * bodyVelocity.magnitude;
         // The target is the lowest of the orbit speed, 2.2 times the body's speed, and 16 m/s. At
         // 2 rad/s and a leg of 1.5 that is 3 m/s, provided the body moves at 1.4 m/s or more.
         float target = Mathf.Min(Mathf.Min(orbit, cap), FollowTopSpeed);
@@ -607,8 +607,8 @@ public class ArmRig : MonoBehaviour
         {
             // The exponential approach keeps the share taken each step from depending on the step
             // length.
-            float getting = 1f - Mathf.Exp(-swingFollow * assist * dt);
-            Vector2 push = tangent * ((target - current) * getting);
+            float share = 1f - Mathf.Exp(-swingFollow * assist * dt);
+            Vector2 push = tangent * ((target - current) * share);
             foot.linearVelocity += push * SwingHelp();
         }
     }
@@ -713,20 +713,20 @@ public class ArmRig : MonoBehaviour
     private void KeepFootOnItsSide()
     {
         Rigidbody2D foot = hand.Body;
-        Vector2 shift = foot.worldCenterOfMass;
+        Vector2 footNow = foot.worldCenterOfMass;
 
         RaycastHit2D block;
         block = default(RaycastHit2D);
         // A foot that IsStuck is never put back; only its position is recorded.
-        bool blocked = !hand.IsStuck && FixedThingBetween(footWas, shift, out block);
+        bool blocked = !hand.IsStuck && FixedThingBetween(footWas, footNow, out block);
         if (!blocked)
         {
-            footWas = shift;
+            footWas = footNow;
             return;
         }
 
         // The foot goes back by the whole step's travel, and footWas stays where it was.
-        foot.position += footWas - shift;
+        foot.position += footWas - footNow;
         StopGoing(foot, -block.normal);
     }
 
@@ -797,9 +797,9 @@ public class ArmRig : MonoBehaviour
 
         // Touching the head and barely moving against it.
         Vector2 velocity = hand.Body.linearVelocity - body.linearVelocity;
-        float node = HeadRestSpeed * HeadRestSpeed;
-        bool aboveIt = velocity.sqrMagnitude < node;
-        if (!hand.IsStuck && gap < HeadTouch && aboveIt)
+        float restSpeedSquared = HeadRestSpeed * HeadRestSpeed;
+        bool resting = velocity.sqrMagnitude < restSpeedSquared;
+        if (!hand.IsStuck && gap < HeadTouch && resting)
         {
             onHeadFor += dt;
         }
@@ -979,17 +979,17 @@ public class ArmRig : MonoBehaviour
         foreach (HingeJoint2D joint in joints)
         {
             if (joint == null) return false;
-            Vector2 stated = joint.transform.TransformPoint(joint.anchor);
+            Vector2 anchorAt = joint.transform.TransformPoint(joint.anchor);
             if (joint.connectedBody == null)
             {
-                result.Add(stated);
+                result.Add(anchorAt);
             }
             else
             {
-                Vector2 away = joint.connectedBody.transform.TransformPoint(joint.connectedAnchor);
+                Vector2 connectedAt = joint.connectedBody.transform.TransformPoint(joint.connectedAnchor);
                 // Midway between the anchors of both ends, since a stretched joint holds them
                 // apart.
-                result.Add((stated + away) * 0.5f);
+                result.Add((anchorAt + connectedAt) * 0.5f);
             }
         }
         return true;
