@@ -234,12 +234,12 @@ public class ArmHand : MonoBehaviour
         // The depth on the first step after a release is the baseline.
         if (releasedFor == 0f) releasedDepth = depth;
         releasedFor += dt;
-        bool out_ = depth < -0.05f;
-        bool worse = depth >= releasedDepth - 0.02f;
+        bool stillSunk = depth < -0.05f;
+        bool noDeeper = depth >= releasedDepth - 0.02f;
         // Keeps ignoring the surface for at most 0.25 s, while the hand is still sunk more than
         // 0.05 into it and no more than 0.02 deeper than the baseline. With a baseline of -0.1,
         // -0.08 keeps waiting, while -0.13 or -0.03 restores at once.
-        if (releasedFor < 0.25f && out_ && worse) return;
+        if (releasedFor < 0.25f && stillSunk && noDeeper) return;
         RestoreReleased();
     }
 
@@ -445,7 +445,7 @@ public class ArmHand : MonoBehaviour
         // below makes the real check against gripReach.
         float reach = palm.size.x * 0.5f + gripReach;
         Physics2D.OverlapCircle(PalmCentre, reach, solid, overlaps);
-        bool alreadyLoose = false;
+        bool bestIsLoose = false;
         foreach (var candidate in overlaps) {
             if (!CanStickTo(candidate)) continue;
             var distance = palm.Distance(candidate);
@@ -455,13 +455,13 @@ public class ArmHand : MonoBehaviour
                 // A loose candidate never replaces a fixed best, and a fixed one always replaces a
                 // loose best, however far away. Otherwise only a strictly nearer one wins, so ties
                 // keep the first found.
-                bool promote = loose && !alreadyLoose;
-                bool demote = !loose && alreadyLoose;
-                if (promote || (!demote && distance.distance >= gap)) continue;
+                bool looseOverFixed = loose && !bestIsLoose;
+                bool fixedOverLoose = !loose && bestIsLoose;
+                if (looseOverFixed || (!fixedOverLoose && distance.distance >= gap)) continue;
             }
             gap = distance.distance;
             surface = candidate;
-            alreadyLoose = loose;
+            bestIsLoose = loose;
             footPoint = distance.pointA;
             surfacePoint = distance.pointB;
         }
