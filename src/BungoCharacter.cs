@@ -141,14 +141,14 @@ public class BungoCharacter : MonoBehaviour
     {
         if (body == null || uprightStiffness <= 0f) return;
 
-        float speed = 2f * Mathf.PI * uprightStiffness;
+        float angularFrequency = 2f * Mathf.PI * uprightStiffness;
         // DeltaAngle wraps to within 180 degrees either way, so the core always turns the short
         // way back to zero.
-        float degreesTheRest = Mathf.DeltaAngle(body.rotation, 0f) * Mathf.Deg2Rad;
+        float angleBack = Mathf.DeltaAngle(body.rotation, 0f) * Mathf.Deg2Rad;
         float angularSpeed = body.angularVelocity * Mathf.Deg2Rad;
         // Inertia times ω² is the stiffness. At 6 Hz, ω is about 37.7 rad/s and ω² about 1421 per
         // radian, with a damping term of 2*0.7*37.7, about 52.8.
-        float torque = body.inertia * (speed * speed * degreesTheRest - 2f * uprightDamping * speed * angularSpeed);
+        float torque = body.inertia * (angularFrequency * angularFrequency * angleBack - 2f * uprightDamping * angularFrequency * angularSpeed);
         // Capped at 60 either way, however far the body leans.
         torque = Mathf.Clamp(torque, -uprightMaxTorque, uprightMaxTorque);
         if (Mathf.Abs(torque) > 0.001f)
