@@ -88,7 +88,7 @@ public class RopePoints
         int stepCount = rig.ropeSubsteps;
         // Integer division drops the remainder. For example, 10 iterations over 3 substeps gives 3
         // passes each, and fewer iterations than substeps still gives 1.
-        int waysIn = Mathf.Max(1, rig.ropeIterations / stepCount);
+        int passes = Mathf.Max(1, rig.ropeIterations / stepCount);
 
         // This runs once per Step, not per substep; StaysClear checks every substep's travel
         // against the same circles.
@@ -104,7 +104,7 @@ public class RopePoints
             points[0] = Vector2.Lerp(previousHead, socket, part);
             points[count] = Vector2.Lerp(previousFoot, ankle, part);
 
-            for (int pass = 1; pass <= waysIn; pass++)
+            for (int pass = 1; pass <= passes; pass++)
             {
                 // Alternating direction stops the leftover error from always piling up at the same
                 // end.
@@ -200,8 +200,8 @@ public class RopePoints
             Vector2 momentum = now - previous[i];
             // Drag is split across substeps. For example, ropeDrag 0.03 over 3 substeps keeps 0.99
             // of the momentum each substep.
-            float grip = 1f - rig.ropeDrag / rig.ropeSubsteps;
-            points[i] = now + momentum * grip + gravityStep;
+            float kept = 1f - rig.ropeDrag / rig.ropeSubsteps;
+            points[i] = now + momentum * kept + gravityStep;
             previous[i] = now;
         }
     }
