@@ -199,7 +199,7 @@ public class RopeShape
         // interpolated along its own path same as every other even space
         // along the rope, so the move is easing towards what's actually
         // there.
-        float target = 0f;
+        float walked = 0f;
         int targetPart = 1;
         // The spine is resampled by arc length to count + 1 even points, so slot i lines up with
         // the bowed curve's point i. For example, 2 m over 20 gives one every 0.1 m. This needs at
@@ -207,18 +207,18 @@ public class RopeShape
         for (int i = 0; i <= count; i++)
         {
             float want = along * i / count;
-            float covered = Vector2.Distance(wrappedSpine[targetPart - 1], wrappedSpine[targetPart]);
-            while (targetPart < wrappedSpine.Count - 1 && target + covered < want)
+            float pieceLength = Vector2.Distance(wrappedSpine[targetPart - 1], wrappedSpine[targetPart]);
+            while (targetPart < wrappedSpine.Count - 1 && walked + pieceLength < want)
             {
-                target += covered;
+                walked += pieceLength;
                 targetPart++;
-                covered = Vector2.Distance(wrappedSpine[targetPart - 1], wrappedSpine[targetPart]);
+                pieceLength = Vector2.Distance(wrappedSpine[targetPart - 1], wrappedSpine[targetPart]);
             }
             Vector2 there = wrappedSpine[targetPart];
             // A zero-length piece keeps its end point, which avoids a divide by zero.
-            if (covered > 0.000001f)
+            if (pieceLength > 0.000001f)
             {
-                float into = Mathf.Clamp01((want - target) / covered);
+                float into = Mathf.Clamp01((want - walked) / pieceLength);
                 there = Vector2.Lerp(wrappedSpine[targetPart - 1], wrappedSpine[targetPart], into);
             }
 
