@@ -108,8 +108,8 @@ public class RopePoints
             {
                 // Alternating direction stops the leftover error from always piling up at the same
                 // end.
-                bool fromTheEnd = pass % 2 == 0;
-                Relax(fromTheEnd);
+                bool forward = pass % 2 == 0;
+                Relax(forward);
                 KeepSmooth();
                 KeepInReach();
             }
